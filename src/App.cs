@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
+using Panel = Zalbevel.GlobePopup;
 
 namespace Zalbevel
 {
@@ -30,7 +31,7 @@ namespace Zalbevel
         bool tracking, desktopClear, autostartPref;
         IntPtr followWin;
         Native.RECT followRect;
-        Panel panel;
+        Panel panel { get => globe; set => globe = value; }
         GlobePopup globe;
         SettingsWin settings;
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -491,7 +492,7 @@ namespace Zalbevel
                         break;
                     }
             desktopClear = snap.AppCount == 0;
-            bool hide = st.B("fullscreenHide"), calm = st.B("calmMaximized");
+            bool hide = st.B("hideFullscreenAll"), calm = st.B("calmMaximized");
             foreach (var o in overlays)
             {
                 Native.RECT b = o.Monitor.Bounds;

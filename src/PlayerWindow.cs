@@ -236,7 +236,7 @@ namespace Zalbevel
 
         public void SetCollapsed(bool c)
         {
-            Settings.Shared.Set("playerCollapsed", c ? "1" : "0", persist: false);
+            Settings.Shared.Set("playerCollapsed", c ? "1" : "0", notify: false);
             // Сохраняем ПРАВЫЙ НИЗ: так кнопка свёрнуть не уезжает,
             // а сам бумбокс не вылезает за экран после смены вида.
             double r = Left + Width, b = Top + Height;

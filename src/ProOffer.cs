@@ -54,7 +54,7 @@ namespace Zalbevel {
             text.Margin = new Thickness(0, 4, 0, 10);
 
             var buy = new PanelButton(Lang.T("Получить Pro", "Get Pro"), true) { Click = () => { Open(BuyUrl); Dismiss(); } };
-            var have = new PanelButton(Lang.T("У меня есть ключ", "I have a key")) {
+            var have = new PanelButton(Lang.T("У меня есть ключ", "I have a key"), false) {
                 Margin = new Thickness(8, 0, 0, 0),
                 Click = () => { App.Instance?.ShowProHint(); Dismiss(); } };
             var row = new StackPanel { Orientation = Orientation.Horizontal };

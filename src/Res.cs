@@ -23,5 +23,5 @@ namespace Zalbevel {
         }
     }
 
-    sealed class WinTop { public long Id; public double Left, Right, Top, Bottom; public System.Collections.Generic.List<(double, double)> Segs = new System.Collections.Generic.List<(double, double)>(); }
+    sealed class WinTop { public long Id; public double Left, Right, Top, Bottom; public System.Collections.Generic.List<(double L, double R)> Segs = new System.Collections.Generic.List<(double L, double R)>(); }
 }

@@ -99,7 +99,7 @@ namespace Zalbevel
 			this.CheckAutoTractor(dt);
 			this.UpdateCleaner(dt);
 			this.UpdateBalls(dt);
-			if (Scene.KittenTaskbarVisible && this.kitten != null)
+			if (this.KittenTaskbarVisible && this.kitten != null)
 			{
 				this.kitten.Advance(dt, this.W);
 			}
@@ -126,7 +126,7 @@ namespace Zalbevel
 			}
 			if (this.frameNo % 2 == 1)
 			{
-				foreach (Scene.Pile pile in this.piles.Values)
+				foreach (Pile pile in this.piles.Values)
 				{
 					if (pile.Dirty || pile.Geo == null)
 					{
@@ -334,7 +334,7 @@ namespace Zalbevel
 		private void Respawn(ref Scene.Flake f, double lvl)
 		{
 			double th = f.Th;
-			f = this.NewFlake(randomize: false, f.Crystal);
+			f = this.NewFlake(initial: false, f.Crystal);
 			f.Th = th;
 			f.Dormant = th > lvl;
 		}
@@ -367,7 +367,7 @@ namespace Zalbevel
 						continue;
 					}
 					f.Dormant = false;
-					f.Y = 0.0 - Scene.R(8.0, 80.0);
+					f.Y = 0.0 - this.R(8.0, 80.0);
 				}
 				if (f.Settle > 0.0)
 				{
@@ -480,7 +480,7 @@ namespace Zalbevel
 				// flake.
 				if (coverOn && f.Y > prevY)
 				{
-					foreach (Scene.Pile pl in this.piles.Values)
+					foreach (Pile pl in this.piles.Values)
 					{
 						if (f.X < pl.Left || f.X > pl.Left + pl.Width)
 						{
@@ -489,7 +489,7 @@ namespace Zalbevel
 						double s = pl.Surface(f.X);
 						if (!double.IsNaN(s) && prevY < s && f.Y >= s)
 						{
-							if (Scene.rnd.NextDouble() < 0.95)
+							if (this.rnd.NextDouble() < 0.95)
 							{
 								pl.Add(f.X, f.Size * 1.5 * (real ? m.DepK : 1.0));
 								f.Y = s - f.Size * 0.2;
@@ -641,16 +641,16 @@ namespace Zalbevel
 			}
 			if (this.windowSnowOn)
 			{
-				foreach (Scene.Pile pile in this.piles.Values)
+				foreach (Pile pile in this.piles.Values)
 				{
 					if (pile.Geo == null)
 					{
 						continue;
 					}
-					Pt[][] array = pile.Geo;
+					var array = pile.Geo;
 					foreach (Pt[] geo in array)
 					{
-						g.FillPolyGrad(geo, geo.Length, this.PileGrad, (float)(pile.Top - Scene.DriftShadeDepth), (float)pile.Top);
+						g.FillPolyGrad(geo, geo.Length, Scene.PileGrad, (float)(pile.Top - Scene.DriftShadeDepth), (float)pile.Top);
 						if (this.pixelOn)
 						{
 							g.StrokePoly(geo, geo.Length - 1, Scene.PileRimC, 0.9f);
@@ -666,7 +666,7 @@ namespace Zalbevel
 			}
 			this.DrawTrees(g);
 			this.DrawCleaner(g);
-			if (!snapshot && this.kitten != null && Scene.KittenTaskbarVisible)
+			if (!snapshot && this.kitten != null && this.KittenTaskbarVisible)
 			{
 				// The kitten is clipped out of the holes so it does not draw over them.
 				bool clip = this.holes.Count > 0;
@@ -793,12 +793,12 @@ namespace Zalbevel
 			Scene.Cord co = default(Scene.Cord);
 			co.ga = ga;
 			uint cord = Argb.Of(230, 30, 52, 38);
-			Pt[][] array = this.wire;
+			var array = this.wire;
 			foreach (Pt[] s in array)
 			{
 				g.StrokePoly(s, s.Length, gs(cord, 1.0, ref co), 1.6f);
 			}
-			uint[] pal = this.palettes[this.garlandPalette];
+			uint[] pal = Scene.palettes[this.garlandPalette];
 			for (int i = 0; i < this.bulbs.Count; i++)
 			{
 				Scene.Bulb b = this.bulbs[i];
@@ -860,13 +860,13 @@ namespace Zalbevel
 				double prevTip = this.tractorX - travel + (double)m.At(old).TipX;
 				// The scrape spans from last frame's tip to this frame's tip, so a long step skips
 				// no ground. The amount taken is capped by the room left in the load.
-				double scraped = Scene.Scrape(Math.Min(tipX, prevTip) - 4.0, Math.Max(tipX, prevTip) + 5.0, Math.Max(0.0, capacity - this.plowLoad));
+				double scraped = this.Scrape(Math.Min(tipX, prevTip) - 4.0, Math.Max(tipX, prevTip) + 5.0, Math.Max(0.0, capacity - this.plowLoad));
 				this.plowLoad += scraped;
 				this.crunchAcc += travel;
 				if (this.crunchAcc >= 30.0 && this.plowLoad > 2.0)
 				{
 					this.crunchAcc = 0.0;
-					Sound.Play("crunch" + Scene.rnd.Next(0, 3), 0.25);
+					Sound.Play("crunch" + this.rnd.Next(0, 3), 0.25);
 				}
 			}
 			this.ClearCleanerTrail(scraping ? tipX : this.tractorX + (double)(big ? 41 : 37));
@@ -903,12 +903,12 @@ namespace Zalbevel
 
 		public bool WantsMouse { get; private set; }
 
-		private double GroundSupport(Scene.Ball b, double x, double above)
+		private double GroundSupport(Ball b, double x, double above)
 		{
 			double surf = this.GroundTop(x) - (double)b.R * 0.82;
 			if (this.windowSnowOn)
 			{
-				foreach (Scene.Pile p in this.piles.Values)
+				foreach (Pile p in this.piles.Values)
 				{
 					if (x >= p.Left && x <= p.Left + p.Width)
 					{
@@ -929,11 +929,11 @@ namespace Zalbevel
 			return surf;
 		}
 
-		private double Support(Scene.Ball b, double x, double above, out Scene.Ball on)
+		private double Support(Ball b, double x, double above, out Ball on)
 		{
 			double surf = this.GroundSupport(b, x, above);
 			on = null;
-			foreach (Scene.Ball other in this.balls)
+			foreach (Ball other in this.balls)
 			{
 				if (other == b || other.Dragging || other.Y <= above)
 				{
@@ -956,15 +956,15 @@ namespace Zalbevel
 			return surf;
 		}
 
-		private Scene.Ball BallOn(Scene.Ball b)
+		private Ball BallOn(Ball b)
 		{
-			foreach (Scene.Ball other in this.balls)
+			foreach (Ball other in this.balls)
 			{
 				if (other != b && !other.Dragging && !(other.Vy != 0.0))
 				{
 					// Probing 0.5 px above a resting ball finds what it sits on; a match means it
 					// rests on b.
-					this.Support(other, other.X, other.Y - 0.5, out Scene.Ball on);
+					this.Support(other, other.X, other.Y - 0.5, out Ball on);
 					if (on == b)
 					{
 						return other;
