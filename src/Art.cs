@@ -17,7 +17,6 @@ namespace Zalbevel
 
         static readonly Dictionary<uint, Sprite> glows = new Dictionary<uint, Sprite>();
         static readonly Dictionary<string, Sprite> texts = new Dictionary<string, Sprite>();
-        static readonly Dictionary<uint, Sprite> lamps = new Dictionary<uint, Sprite>();
 
         /// <summary>Blocky pixel artwork is on (pixel snow style).</summary>
         public static bool Pixel;
@@ -138,14 +137,9 @@ namespace Zalbevel
             return new Sprite(n, n, px) { Pixel = true };
         }
 
-        public static Sprite PxLamp(uint rgb)
-        {
-            lock (lamps)
-            {
-                if (!lamps.TryGetValue(rgb, out Sprite s)) lamps[rgb] = s = Blank(8, 10);
-                return s;
-            }
-        }
+        /// <summary>A garland lamp in pixel style: missing art, one placeholder for every colour.</summary>
+        public static Sprite PxLamp(uint rgb) => pxLamp;
+        static readonly Sprite pxLamp = Blank(8, 10);
     }
 
     /// <summary>The tree editor's art: ornament colours and sizes; the pictures are blank placeholders.</summary>
@@ -183,15 +177,18 @@ namespace Zalbevel
 
         static readonly Dictionary<long, Sprite> made = new Dictionary<long, Sprite>();
 
-        // One blank placeholder per key and size, made once.
-        static Sprite Once(long key, int w, int h)
+        // One sprite per key, made once.
+        static Sprite Once(long key, Func<Sprite> make)
         {
             lock (made)
             {
-                if (!made.TryGetValue(key, out Sprite s)) made[key] = s = Spr.Blank(Math.Max(1, w), Math.Max(1, h));
+                if (!made.TryGetValue(key, out Sprite s)) made[key] = s = make();
                 return s;
             }
         }
+
+        // One blank placeholder per key and size.
+        static Sprite Once(long key, int w, int h) => Once(key, () => Spr.Blank(Math.Max(1, w), Math.Max(1, h)));
 
         public static Sprite Ornament(int c) => Orn(0, c);
         public static Sprite Orn(int kind, int c) => Once(1L << 40 | (long)kind << 8 | (uint)(c & 0xFF), 48, 56);
@@ -201,16 +198,8 @@ namespace Zalbevel
         public static Sprite Done(int w, int h) => Once(5L << 40 | (long)w << 16 | (uint)h, w, h);
 
         /// <summary>A round swatch of colour c.</summary>
-        public static Sprite ColorDot(int c)
-        {
-            lock (made)
-            {
-                long key = 6L << 40 | (uint)(c & 0xFF);
-                if (!made.TryGetValue(key, out Sprite s))
-                    made[key] = s = Sprite.Draw(48, 48, g => { using (var b = new SolidBrush(Color.FromArgb((int)Argb(c)))) g.FillEllipse(b, 4, 4, 40, 40); });
-                return s;
-            }
-        }
+        public static Sprite ColorDot(int c) =>
+            Once(6L << 40 | (uint)(c & 0xFF), () => Sprite.Draw(48, 48, g => { using (var b = new SolidBrush(Color.FromArgb((int)Argb(c)))) g.FillEllipse(b, 4, 4, 40, 40); }));
     }
 
     /// <summary>The snowmen's built-in parts: missing art, blank placeholders.</summary>
