@@ -97,7 +97,7 @@ namespace Zalbevel
         }
 
         // Scales the image down to 32×32 and averages its pixels.
-        internal static double[] Average(Image src)
+        static double[] Average(Image src)
         {
             using (var bmp = new Bitmap(32, 32, PixelFormat.Format32bppArgb))
             {
