@@ -67,7 +67,7 @@ namespace Zalbevel
                     byte[] payload = Convert.FromBase64String(parts[0].Trim()), sig = Convert.FromBase64String(parts[1].Trim());
                     if (Ed25519.Verify(sig, payload, PublicKey))
                     {
-                        var p = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
+                        var p = Payload(parts[0]);
                         if (p != null && p.TryGetValue("device", out object dev) && dev as string == DeviceId)
                         {
                             pro = true;
@@ -80,6 +80,10 @@ namespace Zalbevel
             return pro;
         }
 
+        // The JSON of a stored answer's first line; throws when it is not base64 JSON.
+        private static Dictionary<string, object> Payload(string line) =>
+            new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(line.Trim())));
+
         private static void Store(string stored)
         {
             try { if (stored == null) File.Delete(StoreFile); else File.WriteAllText(StoreFile, stored); }
@@ -91,8 +95,7 @@ namespace Zalbevel
         {
             try
             {
-                string[] parts = File.ReadAllText(StoreFile).Split('\n');
-                var p = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(parts[0].Trim())));
+                var p = Payload(File.ReadAllText(StoreFile).Split('\n')[0]);
                 return p != null && p.TryGetValue("key", out object k) ? k as string : null;
             }
             catch { return null; }
