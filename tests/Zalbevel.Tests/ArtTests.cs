@@ -9,11 +9,13 @@ namespace Zalbevel.Tests
         {
             CleanerMotion m = CleanerMotion.Penguin.Value;
             Assert.NotNull(m);
-            Assert.Equal(1.0, m.Period, 6);
+            // A cycle that ends before Release + 0.9 never throws its load.
+            Assert.True(m.Period > m.Release + 0.9);
             Assert.True(m.Length > 0);
             Assert.NotNull(m.Texture(m.At(0.5)));
             Assert.True(m.Distance(0.5) > m.Distance(0.25));
-            Assert.NotNull(CleanerMotion.Snowman.Value);
+            CleanerMotion s = CleanerMotion.Snowman.Value;
+            Assert.True(s.Period > s.Release + 0.9);
         }
 
         [Fact]
