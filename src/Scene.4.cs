@@ -343,7 +343,7 @@ namespace Zalbevel
 		{
 			double w = this.Wind();
 			this.UpdateGusts();
-			this.stormOn = this.intensity == 2 && this.snowOn;
+			this.UpdateStorm(dt, w);
 			bool real = !this.pixelOn;
 			if (real)
 			{

@@ -294,7 +294,11 @@ namespace Zalbevel
 				(playOn && (TopBall(mouse.X, mouse.Y) != null || CanGrabSnow(mouse.X, mouse.Y)));
 			UpdateShots(dt);
 			if (balls.Count == 0)
+			{
+				// The last ball's removal still reaches the save, or it comes back at the next start.
+				if (snowmenDirty) { snowmenDirty = false; SaveSnowmen(); }
 				return;
+			}
 
 			if (dragGroup != null)
 				MoveGroup(dt);

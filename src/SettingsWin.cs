@@ -107,6 +107,8 @@ namespace Zalbevel
             // Closing is cancelled unless AllowClose is set. The same instance is only hidden and
             // can be shown again by ShowAt with its state intact.
             Closing += (s, e) => { if (!AllowClose) { e.Cancel = true; Hide(); } };
+            // The folder icons report from their own thread; the Look page shows the news while it is open.
+            FolderIcons.Status += _ => Dispatcher.BeginInvoke(new Action(() => { if (section == 5 && IsVisible) Rebuild(); }));
             // Build runs last because it fills the badge and the section list created above.
             Build();
         }
