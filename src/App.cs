@@ -271,6 +271,7 @@ namespace Zalbevel
         public void LicenseChanged()
         {
             if (!License.IsPro) SetSculpting(false);
+            if (!License.IsPro) foreach (var o in overlays) o.Scene.DropProOutfits();
             ApplySettings();             // выключит Pro-возможности, если ключа больше нет
             globe?.BuildPages();
             settings?.Build();
@@ -353,6 +354,7 @@ namespace Zalbevel
         }
 
         public void ClearSnowmen() { foreach (var o in overlays) o.Scene.ClearSnowmen(); }
+        public void DressSnowmen(string set) { foreach (var o in overlays) o.Scene.DressSnowmen(set); }
         public int SnowmenCount { get { int n = 0; foreach (var o in overlays) n += o.Scene.SnowmenCount; return n; } }
 
         public void CallTractor()

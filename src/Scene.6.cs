@@ -286,6 +286,27 @@ namespace Zalbevel
             SaveSnowmen();
         }
 
+        /// <summary>Dresses every snowman here in an outfit set: the head and the body under it share it, and it pops in again.</summary>
+        public void DressSnowmen(string set)
+        {
+            foreach (Ball head in balls)
+            {
+                if (head.Decor != 1) continue;
+                head.Out = Outfit.OfSet(set);
+                head.DecorT = 0;
+                Support(head, head.X, head.Y - 0.5, out Ball body);
+                if (body != null && body.Decor == 2) { body.Out = head.Out; body.DecorT = 0; }
+                snowmenDirty = true;
+            }
+        }
+
+        /// <summary>Without Pro the snowmen take off their Pro items and keep the free look.</summary>
+        public void DropProOutfits()
+        {
+            foreach (Ball b in balls)
+                if (b.Out.HasPro) { b.Out.DropPro(Outfit.OfSet("classic")); snowmenDirty = true; }
+        }
+
         public int SnowmenCount
         {
             get
