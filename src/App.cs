@@ -270,8 +270,11 @@ namespace Zalbevel
         // ---- Подписка: при смене состояния лицензии перестраиваем настройки и страницы ----
         public void LicenseChanged()
         {
-            if (!License.IsPro) SetSculpting(false);
-            if (!License.IsPro) foreach (var o in overlays) o.Scene.DropProOutfits();
+            if (!License.IsPro)
+            {
+                SetSculpting(false);
+                foreach (var o in overlays) o.Scene.DropProOutfits();
+            }
             ApplySettings();             // выключит Pro-возможности, если ключа больше нет
             globe?.BuildPages();
             settings?.Build();

@@ -50,33 +50,33 @@ namespace Zalbevel
             lock (glows)
             {
                 if (!glows.TryGetValue(rgb, out Sprite s))
-                    glows[rgb] = s = Radial(64, Color.FromArgb((int)(0xFF000000u | rgb)), 0.05f);
+                    glows[rgb] = s = Radial(64, 64, Color.FromArgb((int)(0xFF000000u | rgb)), 0.05f);
                 return s;
             }
         }
 
-        // A disc whose alpha falls from the centre to the edge; core is the share of the radius kept opaque.
-        static Sprite Radial(int size, Color c, float core)
+        // An ellipse whose alpha falls from the centre to the edge; core is the share of the radius kept opaque.
+        internal static Sprite Radial(int w, int h, Color c, float core)
         {
-            return Sprite.Draw(size, size, g =>
+            return Sprite.Draw(w, h, g =>
             {
                 using (var path = new GraphicsPath())
                 {
-                    path.AddEllipse(0, 0, size, size);
+                    path.AddEllipse(0, 0, w, h);
                     using (var b = new PathGradientBrush(path) { CenterColor = c, SurroundColors = new[] { Color.FromArgb(0, c) } })
                     {
-                        b.Blend = new Blend { Factors = new[] { 0f, 1f, 1f }, Positions = new[] { 0f, 1f - core, 1f } };
-                        g.FillEllipse(b, 0, 0, size, size);
+                        if (core > 0) b.Blend = new Blend { Factors = new[] { 0f, 1f, 1f }, Positions = new[] { 0f, 1f - core, 1f } };
+                        g.FillEllipse(b, 0, 0, w, h);
                     }
                 }
             });
         }
 
         /// <summary>A small white dot with a soft rim.</summary>
-        public static readonly Sprite Dot = Radial(16, Color.White, 0.6f);
+        public static readonly Sprite Dot = Radial(16, 16, Color.White, 0.6f);
 
         /// <summary>A puff of snow smoke: a soft, faint white cloud.</summary>
-        public static readonly Sprite Smoke = Radial(48, Color.FromArgb(230, 245, 248, 255), 0.1f);
+        public static readonly Sprite Smoke = Radial(48, 48, Color.FromArgb(230, 245, 248, 255), 0.1f);
 
         /// <summary>A clump of snow: a few overlapping white lumps, shaded a little below.</summary>
         public static readonly Sprite Clump = Sprite.Draw(32, 29, g =>
@@ -275,26 +275,10 @@ namespace Zalbevel
         public static Sprite Get(int i) => shapes.Value[Math.Max(0, Math.Min(Count - 1, i))];
 
         /// <summary>A near flake out of focus: a soft disc.</summary>
-        public static readonly Sprite Bokeh = Sprite.Draw(32, 32, g =>
-        {
-            using (var p = new GraphicsPath())
-            {
-                p.AddEllipse(0, 0, 32, 32);
-                using (var b = new PathGradientBrush(p) { CenterColor = Color.FromArgb(200, 255, 255, 255), SurroundColors = new[] { Color.FromArgb(0, 255, 255, 255) } })
-                    g.FillEllipse(b, 0, 0, 32, 32);
-            }
-        });
+        public static readonly Sprite Bokeh = Spr.Radial(32, 32, Color.FromArgb(200, 255, 255, 255), 0);
 
         /// <summary>A far flake blurred by its motion: a soft upright streak.</summary>
-        public static readonly Sprite Streak = Sprite.Draw(12, 48, g =>
-        {
-            using (var p = new GraphicsPath())
-            {
-                p.AddEllipse(0, 0, 12, 48);
-                using (var b = new PathGradientBrush(p) { CenterColor = Color.White, SurroundColors = new[] { Color.FromArgb(0, 255, 255, 255) } })
-                    g.FillEllipse(b, 0, 0, 12, 48);
-            }
-        });
+        public static readonly Sprite Streak = Spr.Radial(12, 48, Color.White, 0);
     }
 
     /// <summary>New Year wishes, taken in turn.</summary>

@@ -67,7 +67,7 @@ namespace Zalbevel
                     byte[] payload = Convert.FromBase64String(parts[0].Trim()), sig = Convert.FromBase64String(parts[1].Trim());
                     if (Ed25519.Verify(sig, payload, PublicKey))
                     {
-                        var p = Payload(parts[0]);
+                        var p = Payload(payload);
                         if (p != null && p.TryGetValue("device", out object dev) && dev as string == DeviceId)
                         {
                             pro = true;
@@ -80,9 +80,9 @@ namespace Zalbevel
             return pro;
         }
 
-        // The JSON of a stored answer's first line; throws when it is not base64 JSON.
-        private static Dictionary<string, object> Payload(string line) =>
-            new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(line.Trim())));
+        // The JSON of a stored answer's payload; throws when it is not JSON.
+        private static Dictionary<string, object> Payload(byte[] payload) =>
+            new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
 
         private static void Store(string stored)
         {
@@ -95,7 +95,7 @@ namespace Zalbevel
         {
             try
             {
-                var p = Payload(File.ReadAllText(StoreFile).Split('\n')[0]);
+                var p = Payload(Convert.FromBase64String(File.ReadAllText(StoreFile).Split('\n')[0].Trim()));
                 return p != null && p.TryGetValue("key", out object k) ? k as string : null;
             }
             catch { return null; }

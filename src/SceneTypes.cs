@@ -70,6 +70,6 @@ namespace Zalbevel
         }
 
         /// <summary>The item's picture: missing art, a blank placeholder of the item's size, made once.</summary>
-        public Sprite Sprite => sprite ?? (sprite = new Sprite((int)W, (int)H, new byte[(int)W * (int)H * 4]));
+        public Sprite Sprite => sprite ?? (sprite = Spr.Blank((int)W, (int)H));
     }
 }
