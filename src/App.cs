@@ -113,7 +113,7 @@ namespace Zalbevel
             // Иконки папок — Pro; включаем сразу при запуске, дальше — только при изменении флага.
             if (License.IsPro && st.B("folderIcons")) { FolderIcons.SetEnabled(true); folderIconsOn = true; }
 
-            trackTimer = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(150),
+            trackTimer = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(PerfMode == 0 ? 300 : 150),
                 System.Windows.Threading.DispatcherPriority.Background, (s, e) => Track(), Dispatcher);
             slowTimer = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromSeconds(3),
                 System.Windows.Threading.DispatcherPriority.Background, (s, e) => Slow(), Dispatcher);
@@ -744,7 +744,8 @@ namespace Zalbevel
                     if (src == null) return;
                     // имя — с длиной файла: система обновляет обои только при смене имени (при том же имени, но других байтах — нет)
                     path = Path.Combine(Settings.Dir, variant + "-newyear-" + src.Length + ".jpg");
-                    if (!File.Exists(path)) using (var fs = File.Create(path)) src.CopyTo(fs);
+                    // Copied beside it and renamed once whole, so a broken-off copy is never taken for the picture.
+                    if (!File.Exists(path)) { using (var fs = File.Create(path + ".part")) src.CopyTo(fs); File.Move(path + ".part", path); }
                 }
                 if (!st.Has("prevWallpaper"))
                 {

@@ -239,7 +239,8 @@ namespace Zalbevel
             }
         }
 
-        public void Update(MonitorInfo m) { Monitor = m; Place(); }
+        // While hidden the new data waits for SetHidden(false), which places the window again.
+        public void Update(MonitorInfo m) { Monitor = m; if (!hidden) Place(); }
 
         public void SetHidden(bool h)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace Zalbevel
@@ -6,6 +7,10 @@ namespace Zalbevel
     // Resolves referenced assemblies from embedded resources named "lib.<name>.dll".
     internal static class EmbeddedLibs
     {
+        // One copy per library: a second load from bytes would be a different assembly with
+        // types of the same names that don't cast to each other.
+        private static readonly Dictionary<string, Assembly> loaded = new Dictionary<string, Assembly>();
+
         public static void Register()
         {
             // The handler runs only when normal probing fails, so Register must run before the
@@ -14,20 +19,24 @@ namespace Zalbevel
             {
                 // Only the simple name is used; version, culture and key are ignored.
                 var name = new AssemblyName(e.Name).Name + ".dll";
-                using (var st = typeof(EmbeddedLibs).Assembly.GetManifestResourceStream("lib." + name))
+                lock (loaded)
                 {
-                    if (st == null) return null;
-                    var bytes = new byte[st.Length];
-                    int pos = 0;
-                    // Read may return fewer bytes than asked, so this loops until the array is
-                    // full or the stream ends.
-                    while (pos < bytes.Length)
+                    if (loaded.TryGetValue(name, out var done)) return done;
+                    using (var st = typeof(EmbeddedLibs).Assembly.GetManifestResourceStream("lib." + name))
                     {
-                        int n = st.Read(bytes, pos, bytes.Length - pos);
-                        if (n <= 0) break;
-                        pos += n;
+                        if (st == null) return null;
+                        var bytes = new byte[st.Length];
+                        int pos = 0;
+                        // Read may return fewer bytes than asked, so this loops until the array is
+                        // full or the stream ends.
+                        while (pos < bytes.Length)
+                        {
+                            int n = st.Read(bytes, pos, bytes.Length - pos);
+                            if (n <= 0) break;
+                            pos += n;
+                        }
+                        return loaded[name] = Assembly.Load(bytes);
                     }
-                    return Assembly.Load(bytes);
                 }
             };
         }

@@ -128,7 +128,8 @@ namespace Zalbevel
         [DllImport("kernel32.dll")] private static extern bool FindClose(IntPtr h);
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid id, uint flags, IntPtr token, out IntPtr path);
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        // FILETIMEs are two DWORDs, so the fields pack on 4 bytes, as the native struct does.
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
         private struct WIN32_FIND_DATA
         {
             public uint attr; public long c, a, w; public uint sizeHigh, sizeLow, reserved0, reserved1;
@@ -240,7 +241,7 @@ namespace Zalbevel
             Directory.CreateDirectory(IconDir);
             string dst = Path.Combine(IconDir, name + ".ico");
             if (!File.Exists(dst))
-                using (var s = Res.Stream("fold." + name + ".ico")) { if (s == null) return null; using (var f = File.Create(dst)) s.CopyTo(f); }
+                using (var s = Res.Stream("fold." + name + ".ico")) { if (s == null) return null; using (var f = File.Create(dst + ".part")) s.CopyTo(f); File.Move(dst + ".part", dst); }
             return dst;
         }
 
@@ -310,17 +311,17 @@ namespace Zalbevel
             catch (Exception ex) { failed++; App.Log(ex); return false; }
         }
 
-        private static void Undecorate(string dir, string prev)
+        private static bool Undecorate(string dir, string prev)
         {
             string ini = Ini(dir);
             try
             {
-                if (!Directory.Exists(dir) || !File.Exists(ini)) return;
-                if (!IsOurs(ReadIcon(dir))) return;   // it already points somewhere else — leave it alone
+                if (!Directory.Exists(dir) || !File.Exists(ini)) return true;
+                if (!IsOurs(ReadIcon(dir))) return true;   // it already points somewhere else — leave it alone
                 if (!string.IsNullOrEmpty(prev))
                 {
                     string f; int idx; ParseIcon(prev, out f, out idx);
-                    if (ShellSetIcon(dir, f, idx) && !IsOurs(ReadIcon(dir))) { Refresh(dir); return; }
+                    if (ShellSetIcon(dir, f, idx) && !IsOurs(ReadIcon(dir))) { Refresh(dir); return true; }
                 }
                 File.SetAttributes(ini, FileAttributes.Normal);
                 WritePrivateProfileString(".ShellClassInfo", "IconResource", string.IsNullOrEmpty(prev) ? null : prev, ini);
@@ -331,8 +332,10 @@ namespace Zalbevel
                 if (rest.Count == 0) File.Delete(ini);
                 else File.SetAttributes(ini, FileAttributes.Hidden | FileAttributes.System);
                 Refresh(dir);
+                return true;
             }
-            catch { }
+            // A folder that could not be restored stays in the record and is tried again.
+            catch { return false; }
         }
 
         private static void Refresh(string dir)
@@ -352,7 +355,7 @@ namespace Zalbevel
             var roots = Roots().ToList();
             // Forget what's no longer in scope; a recorded folder keeps its own old icon
             foreach (var kv in mine.ToList()) if (gen != generation || !enabled) { Save(); return; }
-                else if (!InScope(kv.Key, roots)) { Undecorate(kv.Key, kv.Value); lock (mine) mine.Remove(kv.Key); }
+                else if (!InScope(kv.Key, roots) && Undecorate(kv.Key, kv.Value)) lock (mine) mine.Remove(kv.Key);
             foreach (string root in roots)
             {
                 if (gen != generation || !enabled) { Save(); return; }
@@ -374,7 +377,7 @@ namespace Zalbevel
         {
             Say(Lang.T("Возвращаю обычные иконки…", "Restoring the usual icons…"));
             foreach (var kv in mine.ToList()) if (gen != generation || enabled) { Save(); return; }
-                else { Undecorate(kv.Key, kv.Value); lock (mine) mine.Remove(kv.Key); }
+                else if (Undecorate(kv.Key, kv.Value)) lock (mine) mine.Remove(kv.Key);
             Save();
             try { SHChangeNotify(SHCNE_ASSOCCHANGED, 0, IntPtr.Zero, IntPtr.Zero); } catch { }
             Say("");

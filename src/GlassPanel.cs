@@ -270,6 +270,8 @@ namespace Zalbevel {
             Height = 24;
             Background = Brushes.Transparent;
             Cursor = Cursors.Hand;
+            // Tab reaches it, so the arrow keys below get their KeyDown.
+            Focusable = true;
             Children.Add(new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = GK.Off, VerticalAlignment = VerticalAlignment.Center });
             fill = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = GK.On, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
             Children.Add(fill);

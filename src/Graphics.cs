@@ -55,6 +55,8 @@ namespace Zalbevel
         public void Update(int w, int h, byte[] px)
         {
             W = w; H = h; Px = px; Version++;
+            // The mirror of the old pixels goes; Flipped mirrors the new ones when next asked.
+            DropFlipped();
         }
 
         public void Release()
@@ -62,6 +64,14 @@ namespace Zalbevel
             lock (all) all.Remove(this);
             foreach (var kv in Cache) Dead.Enqueue(kv);
             Cache.Clear(); CacheVer.Clear(); Wpf = null;
+            DropFlipped();
+        }
+
+        // The mirror is released with its textures; its link back is cut first, so this one stays.
+        private void DropFlipped()
+        {
+            if (flipped == null) return;
+            flipped.flipped = null; flipped.Release(); flipped = null;
         }
 
         public Sprite Flipped

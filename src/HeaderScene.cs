@@ -626,10 +626,10 @@ namespace Zalbevel
 
             double cycle = 22.0;
             double s = (t / cycle) % 1.0;
-            // Over 22 units of t the group moves from x = −340 to 220. Its local span of about
+            // Over 22 units of t the group moves from x = −340 to 250. Its local span of about
             // 151..330 means it enters fully off the left edge and leaves fully off the right. The
             // dip adds a bob and a 14-unit rise across the pass.
-            double x = -340 + s * 560;
+            double x = -340 + s * 590;
             double dip = 10 * Math.Sin(s * Math.PI * 2) - s * 14;
             // This offset is in design units because the scale is still pushed. The Pop below must
             // stay paired with it.

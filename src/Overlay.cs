@@ -127,7 +127,8 @@ namespace Zalbevel {
       Scene.Resize(b.Width / scale, b.Height / scale, taskbarH);
     }
 
-    public void Update(MonitorInfo m) { Monitor = m; Place(); }
+    // While hidden the new data waits for SetHidden(false), which places the window again.
+    public void Update(MonitorInfo m) { Monitor = m; if (!hidden) Place(); }
 
     public void SetHidden(bool h) {
       if (h == hidden) return;

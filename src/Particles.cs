@@ -76,7 +76,8 @@ namespace Zalbevel
                 using (var s = Res.Stream("snd." + name + ext))
                 {
                     if (s == null) continue;
-                    using (var fso = System.IO.File.Create(full)) s.CopyTo(fso);
+                    using (var fso = System.IO.File.Create(full + ".part")) s.CopyTo(fso);
+                    System.IO.File.Move(full + ".part", full);
                     return full;
                 }
             }

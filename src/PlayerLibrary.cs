@@ -28,13 +28,15 @@ namespace Zalbevel
             var dst = Path.Combine(dir, name);
             try
             {
-                // An existing file is reused and never overwritten.
+                // An existing file is reused and never overwritten. The copy is made beside it and
+                // renamed once whole, so a copy that breaks off is made again next time.
                 if (!File.Exists(dst))
                     using (var s = Res.Stream("music." + name))
                     {
                         // A missing resource returns null and creates no file.
                         if (s == null) return null;
-                        using (var f = File.Create(dst)) s.CopyTo(f);
+                        using (var f = File.Create(dst + ".part")) s.CopyTo(f);
+                        File.Move(dst + ".part", dst);
                     }
                 return dst;
             }

@@ -646,8 +646,9 @@ sealed class PlayerView : FrameworkElement
             // RPM at 80 % speed gives 0.80.
             var spd = Math.Round((speed45 ? 1.35 : 1.0) * Math.Max(0.5, Math.Min(1.0, vel / targetVel)), 2);
             // Rounding to 0.01 and ignoring changes of 0.04 or less limits how often SpeedRatio is
-            // written. lastSpeed = -1 forces the first write.
-            if (Math.Abs(spd - lastSpeed) > 0.04) { lastSpeed = spd; try { mp.SpeedRatio = spd; } catch { } }
+            // written; the full-speed ratio is always written once reached. lastSpeed = -1 forces
+            // the first write.
+            if (Math.Abs(spd - lastSpeed) > 0.04 || (spd != lastSpeed && spd == (speed45 ? 1.35 : 1.0))) { lastSpeed = spd; try { mp.SpeedRatio = spd; } catch { } }
         }
         double volWant2 = vol;
         mp.Volume = Math.Max(0, Math.Min(1, volWant2));

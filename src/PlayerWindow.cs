@@ -43,7 +43,7 @@ namespace Zalbevel
             Width = Math.Round((col ? CapW : FullW) * s);
             Height = Math.Round((col ? CapH : FullH) * s);
             // Не выталкивает размер бумбокс за экран.
-            var wa = SystemParameters.WorkArea;
+            var wa = WorkArea();
             // If the window is wider than the work area, Max wins and the left edge is aligned.
             Left = Math.Max(wa.Left, Math.Min(wa.Right - Width, Left));
             Top = Math.Max(wa.Top, Math.Min(wa.Bottom - Height, Top));
@@ -243,10 +243,18 @@ namespace Zalbevel
             view.Collapsed = c;
             Width = Math.Round((c ? CapW : FullW) * Scale); Height = Math.Round((c ? CapH : FullH) * Scale);
             Left = r - Width; Top = b - Height;
-            var wa = SystemParameters.WorkArea;
+            var wa = WorkArea();
             Left = Math.Max(wa.Left, Math.Min(wa.Right - Width, Left));
             Top = Math.Max(wa.Top, Math.Min(wa.Bottom - Height, Top));
             view.InvalidateVisual();
+        }
+
+        // The work area of the monitor the shown window stands on, in the window's units.
+        Rect WorkArea()
+        {
+            var r = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(this).Handle).WorkingArea;
+            var t = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
+            return new Rect(t.Transform(new Point(r.Left, r.Top)), t.Transform(new Point(r.Right, r.Bottom)));
         }
 
         public  void ReloadTracksPublic() { view.ReloadTracks(); }

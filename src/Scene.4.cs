@@ -696,7 +696,7 @@ namespace Zalbevel
 				double sz;
 				if (f.Settle > 0.0)
 				{
-					double s = f.Settle / 0.5;
+					double s = f.Settle / (this.pixelOn ? 0.5 : 0.25);
 					al *= s;
 					sz = ((f.Crystal ? (f.Size * 2.2) : (f.Size * 2.6)) * (0.55 + 0.45 * s));
 				}

@@ -92,9 +92,9 @@ namespace Zalbevel
             }
             stack.Children.Add(head);
 
-            // Null rows are skipped, so callers can pass rows conditionally. With no rows, the
-            // body and its top gap are left out.
-            if (on && rows.Length > 0)
+            // Null rows are skipped, so callers can pass rows conditionally. With no rows, or only
+            // null ones, the body and its top gap are left out.
+            if (on && Array.Exists(rows, r => r != null))
             {
                 var body = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
                 foreach (var r in rows)

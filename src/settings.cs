@@ -36,8 +36,11 @@ namespace Zalbevel {
             try {
                 if (File.Exists(path))
                     foreach (var line in File.ReadAllLines(path, Encoding.UTF8)) { int i = line.IndexOf('='); if (i > 0) v[line.Substring(0, i)] = line.Substring(i + 1); }
-            } catch { }
+            } catch { unread = true; }
         }
+
+        // A file that could not be read is never overwritten by what little this run sets.
+        readonly bool unread;
 
         public int Version { get; private set; }
 
@@ -87,6 +90,7 @@ namespace Zalbevel {
         public void Remove(string k) { Set(k, (string)null, false); }
 
         void Save() {
+            if (unread) return;
             try {
                 var sb = new StringBuilder();
                 foreach (var kv in v) sb.Append(kv.Key).Append('=').Append(kv.Value).Append('\n');
