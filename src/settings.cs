@@ -87,7 +87,7 @@ namespace Zalbevel {
         /// "R" keeps the exact double through a save and reload.
         /// </summary>
         public void SetQuiet(string k, double d) { Set(k, d.ToString("R", CultureInfo.InvariantCulture), false); }
-        public void Remove(string k) { Set(k, (string)null, false); }
+        public void Remove(string k) { Set(k, null, false); }
 
         void Save() {
             if (unread) return;
