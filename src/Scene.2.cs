@@ -86,7 +86,7 @@ namespace Zalbevel
             if (driftsOn && y > GroundTop(x) - 16 && drift.Length != 0)
             {
                 // Drift columns are 4 px wide, so the ±20 px brush touches about 11 columns.
-                int from = Math.Max(0, (int)((x - 20) / 4)), to = Math.Min(drift.Length - 1, (int)((x + 20) / 4));
+                int from = Math.Max(0, (int)((x - 20) / ColW)), to = Math.Min(drift.Length - 1, (int)((x + 20) / ColW));
                 for (int i = from; i <= to; i++)
                 {
                     // A 1.2 px base always stays, and columns within 0.4 of it are left alone. 85%
@@ -97,7 +97,7 @@ namespace Zalbevel
                     swept += extra;
                     // Only every other column spawns a clump, to halve the particle count. Clump
                     // size is held to 2.5..8.
-                    if (i % 2 == 0) SpawnClump(i * 4, GroundY - drift[i] - 3, push + R(-40, 40), -R(120, 280), Clamp(extra * 0.9, 2.5, 8), 0);
+                    if (i % 2 == 0) SpawnClump(i * ColW, GroundY - drift[i] - 3, push + R(-40, 40), -R(120, 280), Clamp(extra * 0.9, 2.5, 8), 0);
                 }
                 driftDirty = true;
             }
@@ -109,11 +109,11 @@ namespace Zalbevel
                     // its top edge.
                     if (x < p.Left - 20 || x > p.Left + p.Width + 20 || y < p.Top - 32 || y > p.Top + 20) continue;
                     // Pile columns are 3 px wide, unlike the 4 px ground columns.
-                    int from = Math.Max(0, (int)((x - 20 - p.Left) / 3)), to = Math.Min(p.H.Length - 1, (int)((x + 20 - p.Left) / 3));
+                    int from = Math.Max(0, (int)((x - 20 - p.Left) / Pile.ColW)), to = Math.Min(p.H.Length - 1, (int)((x + 20 - p.Left) / Pile.ColW));
                     for (int i = from; i <= to; i++)
                     {
                         if (!p.Mask[i] || p.H[i] <= 0.5) continue;
-                        if (i % 2 == 0) SpawnClump(p.Left + i * 3, p.Top - p.H[i] * 0.6, push + R(-30, 30), -R(20, 110), Clamp(p.H[i] * 0.9, 2.5, 9), 0);
+                        if (i % 2 == 0) SpawnClump(p.Left + i * Pile.ColW, p.Top - p.H[i] * 0.6, push + R(-30, 30), -R(20, 110), Clamp(p.H[i] * 0.9, 2.5, 9), 0);
                         swept += p.H[i];
                         // Window piles are cleared completely, unlike the ground, which keeps its
                         // base.
@@ -658,7 +658,7 @@ namespace Zalbevel
         void InitDrift()
         {
             // The 2 extra columns cover the right edge and the i+1 read in GroundTop.
-            int n = (int)(W / 4) + 2;
+            int n = (int)(W / ColW) + 2;
             double ph1 = R(0, 6), ph2 = R(0, 6);
             drift = new double[n];
             for (int i = 0; i < n; i++)
@@ -690,7 +690,7 @@ namespace Zalbevel
             if (!driftsOn || drift.Length == 0) return GroundY;
             // Linear interpolation between 4 px columns. q = 10 reads halfway between columns 2
             // and 3.
-            double pos = Clamp(q / 4, 0, drift.Length - 1);
+            double pos = Clamp(q / ColW, 0, drift.Length - 1);
             int i = (int)pos, j2 = Math.Min(drift.Length - 1, i + 1);
             double f = pos - i;
             return GroundY - (drift[i] * (1 - f) + drift[j2] * f);
@@ -699,7 +699,7 @@ namespace Zalbevel
         void Deposit(double q, double amount)
         {
             // Positions outside the drift are ignored. Depth never exceeds the column's cap.
-            int i = (int)(q / 4);
+            int i = (int)(q / ColW);
             if (i < 0 || i >= drift.Length) return;
             drift[i] = System.Math.Min(driftCap[i], drift[i] + amount);
             driftDirty = true;

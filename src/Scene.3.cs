@@ -78,7 +78,7 @@ namespace Zalbevel
                         wsum += w;
                     }
                     y = sum / wsum;
-                    double x = i * 4.0;
+                    double x = i * ColW;
                     // The knobbles' amplitudes add up to at most 2.2 and are scaled by depth up to
                     // 14, so a 7-deep bank gets half. Max(0) keeps them from digging below ground.
                     y += Math.Min(1, y / 14) * (1.1 * Math.Sin(x * 0.043 + 0.7) + 0.7 * Math.Sin(x * 0.117 + 2.1) + 0.4 * Math.Sin(x * 0.29 + 4.3));
@@ -86,7 +86,7 @@ namespace Zalbevel
                 }
                 // driftTop comes from the smoothed depths, before Pixel's stepping rounds them.
                 top = Math.Max(top, y);
-                rim[i] = new Pt(i * 4.0, GroundY - y);
+                rim[i] = new Pt(i * ColW, GroundY - y);
             }
             driftTop = top;
             if (pixelOn) rim = Steps(rim, GroundY, 6f);
@@ -338,9 +338,9 @@ namespace Zalbevel
         void CrumbleDrift()
         {
             if (!driftsOn || driftShown.Length == 0) return;
-            for (double x = rnd.NextDouble() * 18; x < W; x += R(14, DriftShadeDepth))
+            for (double x = rnd.NextDouble() * 18; x < W; x += R(14, 26))
             {
-                int i = (int)(x / 4);                           // the bank is 4px per maintained sample
+                int i = (int)(x / ColW);                        // the bank is 4px per maintained sample
                 if (i < 0 || i >= driftShown.Length) continue;
                 double d = driftShown[i];
                 if (d < 3) continue;
@@ -358,9 +358,9 @@ namespace Zalbevel
         {
             double want = immersive ? 1 : 0;
             if (immK == want) return;
-            // immK runs from 0 to 1, going in over SnowmanPace seconds and out over 1.4. The clamp
+            // immK runs from 0 to 1, going in over 1.6 seconds and out over 1.4. The clamp
             // lands it exactly on its target, so the equality check above stops the stepping.
-            immK = Clamp(immK + Math.Sign(want - immK) * dt / (immersive ? SnowmanPace : 1.4), 0, 1); // cleaning up slow
+            immK = Clamp(immK + Math.Sign(want - immK) * dt / (immersive ? 1.6 : 1.4), 0, 1); // cleaning up slow
             if (immersive && driftSaved != null && driftSaved.Length == drift.Length)
             {
                 double e = immK * immK * (3 - 2 * immK);   // smoothstep: the melt starts slowly, as snow does
@@ -470,17 +470,17 @@ namespace Zalbevel
         {
             if (!driftsOn || immersive || drift.Length == 0 || x1 < 0 || x0 >= W || limit <= 0) return 0;
             // Columns are 4px wide, and x maps to a column by truncation.
-            int lo = Math.Max(0, (int)(x0 / 4));
-            int hi = Math.Min(drift.Length - 1, (int)(x1 / 4));
+            int lo = Math.Max(0, (int)(x0 / ColW));
+            int hi = Math.Min(drift.Length - 1, (int)(x1 / ColW));
             double area = 0;
             for (int i = lo; i <= hi; i++)
             {
                 // Area is depth times 4, so the remaining limit is divided by 4. With 20 left and
                 // a 10-deep column, 5 is taken and later columns give nothing.
-                double take = Math.Min(drift[i], (limit - area) / 4);
+                double take = Math.Min(drift[i], (limit - area) / ColW);
                 if (take <= 0) continue;
                 drift[i] -= take;
-                area += take * 4;
+                area += take * ColW;
             }
             if (area > 0) driftDirty = true;
             return area;
@@ -578,7 +578,7 @@ namespace Zalbevel
             if (p < 0.75)
             {
                 walking = true;
-                armRot = -0.06 + 0.05 * Math.Sin(p * DriftShadeDepth);                      // a little raise-a-wing wobble
+                armRot = -0.06 + 0.05 * Math.Sin(p * 26);                      // a little raise-a-wing wobble
             }
             else if (p < 0.97)
             {
@@ -711,7 +711,7 @@ namespace Zalbevel
                     g.Sprite(Spr.PenguinFoot, (float)(bx + 20.706 - 4.8), (float)(bd - 3.5 - l - 2), 9.6f, 4.1f, 1, 0, 0, 0);
                     g.Sprite(Spr.PenguinFoot, (float)(bx + 29.58 - 4.8), (float)(bd - 3.5 - r - 2), 9.6f, 4.1f, 1, 0, 0, 0);
                     float by = (float)(bd - 3 - PenH);
-                    g.Sprite(Spr.PenguinBody, (float)bx, by, 49.3f, 52f, 1f, (float)(-bodyRot * 57.3), (float)(bx + 24.65), (float)(bd - 3));
+                    g.Sprite(Spr.PenguinBody, (float)bx, by, (float)PenW, (float)PenH, 1f, (float)(-bodyRot * 57.3), (float)(bx + 24.65), (float)(bd - 3));
                     double pox = 0.5277777777777778, poy = 0.39473684210526316;
                     double px = bx + pox * PenW, py = bd - 3 - poy * PenH;
                     if (plowLoad > 2)
@@ -724,15 +724,15 @@ namespace Zalbevel
                         double w = 4 + 9 * f, h = 3.5 + 6 * f;
                         g.Sprite(Spr.Clump, (float)(ex - w / 2), (float)(ey - h / 2), (float)w, (float)h, 1, 0, 0, 0);
                     }
-                    g.Sprite(Spr.PenguinArm, (float)bx, by, 49.3f, 52f, 1f, (float)(-armRot * 57.3), (float)px, (float)py);
+                    g.Sprite(Spr.PenguinArm, (float)bx, by, (float)PenW, (float)PenH, 1f, (float)(-armRot * 57.3), (float)px, (float)py);
                     break;
                 case 2:
                     DrawHeap(g);
                     double sd = GroundY + 2;
                     float sy = (float)(sd - SmH);
-                    g.Sprite(Spr.SnowmanBody, (float)bx, sy, 56.6f, 66f, 1f, (float)(-bodyRot * 57.3), (float)(bx + 28.3), (float)sd);
+                    g.Sprite(Spr.SnowmanBody, (float)bx, sy, (float)SmW, (float)SmH, 1f, (float)(-bodyRot * 57.3), (float)(bx + 28.3), (float)sd);
                     const double fxS = 0.6555555555555556, fyS = 0.5142857142857142;   // the arm's pivot on the art
-                    g.Sprite(Spr.SnowmanArm, (float)bx, sy, 56.6f, 66f, 1f, (float)(-armRot * 57.3), (float)(bx + fxS * SmW), (float)(sd - fyS * SmH));
+                    g.Sprite(Spr.SnowmanArm, (float)bx, sy, (float)SmW, (float)SmH, 1f, (float)(-armRot * 57.3), (float)(bx + fxS * SmW), (float)(sd - fyS * SmH));
                     break;
                 default:
                     DrawHeap(g);

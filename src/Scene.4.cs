@@ -166,11 +166,11 @@ namespace Zalbevel
 			// windDir 1 forces gusts leftward and 2 rightward; any other value picks at random.
 			gustDir = ((windDir == 1) ? (-1) : ((windDir != 2) ? ((!(rnd.NextDouble() < 0.5)) ? 1 : (-1)) : 1));
 			// intensity indexes three-element tables here and in Air0, so it must be 0, 1 or 2.
-			gustStr = new double[3] { DriftShadeDepth, 34.0, 80.0 }[intensity] * R(0.7, 1.15);
+			gustStr = new double[3] { 26.0, 34.0, 80.0 }[intensity] * R(0.7, 1.15);
 			gustNext = T + ((intensity == 2) ? R(5.0, 14.0) : R(16.0, 30.0));
 			if (intensity == 2)
 			{
-				gustStr *= R(1.1, SnowmanPace);
+				gustStr *= R(1.1, 1.6);
 			}
 		}
 
@@ -292,7 +292,7 @@ namespace Zalbevel
 			double A = new double[3] { 8.0, 10.0, 18.0 }[intensity];
 			if (stormOn)
 			{
-				A = DriftShadeDepth;
+				A = 26.0;
 			}
 			double A2 = x * 0.0047 + T * 0.23;
 			double B = y * 0.0061 - T * 0.17;
@@ -718,7 +718,7 @@ namespace Zalbevel
 					{
 						continue;
 					}
-					double gw = f.Wpx * (f.Near ? 1.9 : SnowmanPace) * flakeWK;
+					double gw = f.Wpx * (f.Near ? 1.9 : 1.6) * flakeWK;
 					double gh = speed / 42.0 * (f.Near ? 1.3 : 1.0) * flakeLK;
 					double len = gw + gh;
 					double ux = ((speed > 0.01) ? (smx / speed) : 0.0);
@@ -737,7 +737,7 @@ namespace Zalbevel
 				}
 				if (pixelOn)
 				{
-					double gs = Clamp((f.Size - 0.8) / SnowmanPace, 0.0, 1.0);
+					double gs = Clamp((f.Size - 0.8) / 1.6, 0.0, 1.0);
 					double stp = 1.0 + Math.Round(Math.Pow(gs, 2.4) * 4.0);
 					double u = f.Phase * 7.31;
 					// The fractional part of a fixed per-flake value picks a stable table entry.
@@ -766,7 +766,7 @@ namespace Zalbevel
 					double shk = ((sh == 0) ? (0.8 + 0.4 * Math.Abs(Math.Sin(f.Phase * 3.1))) : 1.0);
 					double stw = Math.Max(0.8, bw * flakeWK);
 					double sth = Math.Max(0.8, bw * FlakeShapes.Aspect[sh] * shk * flakeLK);
-					g.Sprite(FlakeShapes.Get(sh), (float)(f.X - stw / 2.0), (float)(f.Y - sth / 2.0), (float)stw, (float)sth, (float)Math.Min(1.0, al * SnowmanPace), (float)f.Rot, (float)f.X, (float)f.Y);
+					g.Sprite(FlakeShapes.Get(sh), (float)(f.X - stw / 2.0), (float)(f.Y - sth / 2.0), (float)stw, (float)sth, (float)Math.Min(1.0, al * 1.6), (float)f.Rot, (float)f.X, (float)f.Y);
 				}
 			}
 			if (garlandOn)
@@ -815,7 +815,7 @@ namespace Zalbevel
 				double mul = 0.45 + 0.55 * lvl;
 				// Each channel is scaled by mul and blended toward white by 0.3·lvl, so brighter
 				// bulbs also whiten.
-				uint img = Argb.Rgb((int)(((bc >> PalPad) & 0xFFu) * mul + (0xFFu - ((bc >> PalPad) & 0xFFu)) * 0.3 * lvl), (int)(((bc >> 8) & 0xFFu) * mul + (0xFFu - ((bc >> 8) & 0xFFu)) * 0.3 * lvl), (int)((bc & 0xFFu) * mul + (0xFFu - (bc & 0xFFu)) * 0.3 * lvl));
+				uint img = Argb.Rgb((int)(((bc >> 16) & 0xFFu) * mul + (0xFFu - ((bc >> 16) & 0xFFu)) * 0.3 * lvl), (int)(((bc >> 8) & 0xFFu) * mul + (0xFFu - ((bc >> 8) & 0xFFu)) * 0.3 * lvl), (int)((bc & 0xFFu) * mul + (0xFFu - (bc & 0xFFu)) * 0.3 * lvl));
 				double an = b.Angle * Math.PI / 180.0 + sw;
 				double cs = Math.Cos(an);
 				double sn = Math.Sin(an);
@@ -875,7 +875,7 @@ namespace Zalbevel
 				// The square root makes size follow area. Half a penguin load (225 of 450) gives a
 				// ratio of about 0.71.
 				double ratio = Math.Sqrt(Math.Min(1.0, plowLoad / capacity));
-				double pileHeight = ((big ? 19 : ToolCount) * ratio);
+				double pileHeight = ((big ? 19 : 11) * ratio);
 				double w = GroundY + 1.0 - m.Baseline;
 				ThrowCleanerSnow(plowLoad, tipX, w + frame.TipY - pileHeight * 0.45, (big ? 38 : 21) * ratio * 0.4, 1.0, big ? 1.12 : 1.0);
 				plowLoad = 0.0;
@@ -889,12 +889,12 @@ namespace Zalbevel
 			CleanerMotion m = CurrentCleanerMotion;
 			CleanerMotion.Frame frame = m.At(cleanerPhase);
 			float y = (float)(GroundY + 1.0 - m.Baseline);
-			g.Sprite(m.Texture(frame), (float)tractorX, y, 88f, m.Height, 1f, 0f, 0f, 0f);
+			g.Sprite(m.Texture(frame), (float)tractorX, y, CleanerMotion.Width, m.Height, 1f, 0f, 0f, 0f);
 			if (!(plowLoad <= 1.0))
 			{
 				double ratio = Math.Sqrt(Math.Min(1.0, plowLoad / (big ? 900 : 450)));
 				float w = (float)((big ? 38 : 21) * ratio);
-				float h = (float)((big ? 19 : ToolCount) * ratio);
+				float h = (float)((big ? 19 : 11) * ratio);
 				g.Sprite(pixelOn ? Spr.Clump : CleanerMotion.LoadSprite.Value, (float)(tractorX + frame.TipX) - w / 2f, (float)((double)y + frame.TipY) - h, w, h, 1f, 0f, 0f, 0f);
 			}
 		}

@@ -93,7 +93,7 @@ namespace Zalbevel
 		{
 			if (drift.Length == 0)
 				return;
-			int a = Math.Max(0, (int)((x - halfW) / 4)), b = Math.Min(drift.Length - 1, (int)((x + halfW) / 4));
+			int a = Math.Max(0, (int)((x - halfW) / ColW)), b = Math.Min(drift.Length - 1, (int)((x + halfW) / ColW));
 			if (a > b)
 				return;
 			// The bump 1 - t² over t in -1..1 has area 4/3 (the 1.33), so removing volume V across
@@ -102,7 +102,7 @@ namespace Zalbevel
 			double f = volume / (halfW * 1.33); // removing V lowers D(x) by ~f*(1-t^2)
 			for (int i = a; i <= b; i++)
 			{
-				double d = (i * 4.0 - x) / halfW;
+				double d = (i * ColW - x) / halfW;
 				// Never lowered below 1.2, so a thin layer always remains.
 				drift[i] = Math.Max(1.2, drift[i] - f * Math.Max(0, 1 - d * d));
 			}
@@ -565,8 +565,8 @@ namespace Zalbevel
 				{
 					Ball pa = stack[i - 1];
 					double dx = (b.X - (pa.X + dragRel[i].X)) / Math.Max(10, b.R);
-					// Sideways lag behind its place becomes a lean, capped at SnowmanPace.
-					b.Wob += (Clamp(dx * 2.2, -SnowmanPace, SnowmanPace) - b.Wob) * Math.Min(1, dt * 14);
+					// Sideways lag behind its place becomes a lean, capped at ±1.6.
+					b.Wob += (Clamp(dx * 2.2, -1.6, 1.6) - b.Wob) * Math.Min(1, dt * 14);
 					b.WobV = 0;
 				}
 				double spd = Math.Sqrt(b.DVx * b.DVx + b.DVy * b.DVy);
@@ -731,7 +731,7 @@ namespace Zalbevel
 					// The hit counts if it lands within 30 pixels of the drift surface at that x.
 					if (!double.IsNaN(surf) && Math.Abs(y - surf) <= 30)
 					{
-						double dig = p.Knock(x, DriftShadeDepth);
+						double dig = p.Knock(x, 26);
 						// One clump per 3 units dug, at most 10.
 						int n = (int)Math.Min(10, dig / 3);
 						for (int i = 0; i < n; i++)

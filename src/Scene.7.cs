@@ -60,7 +60,7 @@ namespace Zalbevel
                             double ph = 0.5 + 0.5 * Math.Sin(T * 1.7 + (idx) * 1.3);
                             double bl = 0.2 + 0.4 * ph;
                             // Glow takes RGB only, so the alpha byte is masked off.
-                            put(Spr.Glow(c & 0xFFFFFFu), lx, ly, 16, 16, 0.5, 0.5, Math.Min(1.0, bl * SnowmanPace), 0f);
+                            put(Spr.Glow(c & 0xFFFFFFu), lx, ly, 16, 16, 0.5, 0.5, Math.Min(1.0, bl * 1.6), 0f);
                             put(Spr.Dot, lx, ly, 4, 4, 0.5, 0.5, 1.0, 0f);
                             idx++;
                         }
@@ -270,7 +270,7 @@ namespace Zalbevel
             for (int i = 0; i < cs.Length; i++)
             {
                 uint c = src.Colors[i]; double st = src.Stops[i];
-                double r = ((c >> PalPad) & 255) / 255.0, g = ((c >> 8) & 255) / 255.0, b = (c & 255) / 255.0;
+                double r = ((c >> 16) & 255) / 255.0, g = ((c >> 8) & 255) / 255.0, b = (c & 255) / 255.0;
                 double lum = WallTint.Luminance(r, g, b);
                 // Auto mode: a mostly grey stop shifted by the wall's ambient cast.
                 double castK = 0.88 + 0.12 * st;

@@ -38,7 +38,7 @@ sealed class Pile{public readonly long Id;public double Left,Width,Top;public co
   List<Pt[]>geo=new List<Pt[]>();List<Pt>cur=new List<Pt>();bool inSegment=false;
   // Each polyline is closed down to the base at both ends, so it can be filled.
   void Flush(){if(cur.Count>=2){if(PixelMode)cur=new List<Pt>(Scene.Steps(cur.ToArray(),Top+0.5,6));}if(cur.Count>=2){var pts=new Pt[cur.Count+2];pts[0]=new Pt(cur[0].X,Top+0.5);for(int i=0;i<cur.Count;i++)pts[i+1]=cur[i];pts[pts.Length-1]=new Pt(cur[cur.Count-1].X,Top+0.5);geo.Add(pts);}cur.Clear();}
-  for(double x=0;x<=Width;x+=3){double fi=Math.Max(0,Math.Min(N,x/3));int a=(int)fi,b=Math.Min(N,a+1);double f=fi-a;bool alive=Mask[(int)Math.Round(fi)];double edge=Math.Min(x,Width-x);
+  for(double x=0;x<=Width;x+=ColW){double fi=Math.Max(0,Math.Min(N,x/ColW));int a=(int)fi,b=Math.Min(N,a+1);double f=fi-a;bool alive=Mask[(int)Math.Round(fi)];double edge=Math.Min(x,Width-x);
    double h=s[a]*(1-f)+s[b]*f;
    h*=(1+0.20*Math.Sin(x*0.021+1.7+seed)+0.11*Math.Sin(x*0.047+0.4+seed)+0.05*Math.Sin(x*0.11+2.2));
    double st=x/Math.Max(1,Width);h*=0.72+0.5*Math.Sin(Math.PI*st)+0.18*Math.Sin(x*0.03+1.1+seed);
