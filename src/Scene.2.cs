@@ -49,8 +49,8 @@ namespace Zalbevel
         bool liveSnow = true; double speedK = 1, densityK = 1;
 
         // ── Настоящий снег ──
-        List<Gust2> gusts2 = new List<Gust2>();
-        double gust2Next = 1;
+        List<FieldGust> fieldGusts = new List<FieldGust>();
+        double fieldGustNext = 1;
         List<float[]> holes = new List<float[]>();
         double gradBl = -1;
         readonly Pt[] circleBuf = new Pt[28];
@@ -64,7 +64,7 @@ namespace Zalbevel
         bool playOn = true;
         List<Shot> shots = new List<Shot>();
         List<Splat> splats = new List<Splat>();
-        List<Puff2> puffs2 = new List<Puff2>();
+        List<SnowPuff> snowPuffs = new List<SnowPuff>();
         int lastStyle = -1;
         List<Ball> withBody = new List<Ball>();
 
@@ -583,17 +583,17 @@ namespace Zalbevel
             // The advection offset is reset far from zero so the field's phase arithmetic keeps
             // its precision over long runs.
             if (fAdvX > 1e6 || fAdvX < -1e6) fAdvX = 0; if (fAdvY > 1e6) fAdvY=0;
-            for (int i = gusts2.Count - 1; i >= 0; i--)
+            for (int i = fieldGusts.Count - 1; i >= 0; i--)
             {
-                var g = gusts2[i];
+                var g = fieldGusts[i];
                 g.Age += dt; g.Pos += g.Sp * dt;
-                if (g.Age >= g.Life) gusts2.RemoveAt(i);
+                if (g.Age >= g.Life) fieldGusts.RemoveAt(i);
             }
-            if (T > gust2Next)
+            if (T > fieldGustNext)
             {
-                gust2Next = T + R(m.G0, m.G1);
+                fieldGustNext = T + R(m.G0, m.G1);
                 double n = (m.Ang - 10) * Math.PI / 180, px = Math.Cos(n) * Math.Sign(fBx == 0 ? 1 : fBx), py = Math.Sin(n);
-                gusts2.Add(new Gust2 { Dx = px, Dy = py, Pos = -0.3 * W, Sp = W * R(0.6, 1.1), Wid = R(0.12, 0.25) * W, Str = m.Gust * R(0.6, 1.3), Flat = R(0.3, 0.9), Age = 0, Life = R(2.5, 4.5) });
+                fieldGusts.Add(new FieldGust { Dx = px, Dy = py, Pos = -0.3 * W, Sp = W * R(0.6, 1.1), Wid = R(0.12, 0.25) * W, Str = m.Gust * R(0.6, 1.3), Flat = R(0.3, 0.9), Age = 0, Life = R(2.5, 4.5) });
             }
         }
 
@@ -618,9 +618,9 @@ namespace Zalbevel
                 }
             }
             double boost = 1;
-            for (int i = 0; i < gusts2.Count; i++)
+            for (int i = 0; i < fieldGusts.Count; i++)
             {
-                var g = gusts2[i];
+                var g = fieldGusts[i];
                 // Distance along the gust's travel axis. For leftward gusts x is mirrored, so Pos
                 // always grows from the starting side.
                 double d = (g.Dx >= 0 ? x : W - x) * Math.Abs(g.Dx) + y * g.Dy - g.Pos;

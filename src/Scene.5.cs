@@ -673,24 +673,24 @@ namespace Zalbevel
 				else
 					splats[i] = s;
 			}
-			for (int i = puffs2.Count - 1; i >= 0; i--)
+			for (int i = snowPuffs.Count - 1; i >= 0; i--)
 			{
-				Puff2 p = puffs2[i];
+				SnowPuff p = snowPuffs[i];
 				p.Age += dt;
 				p.Vy += 300 * dt;
 				p.Vx *= 1 - Math.Min(1, 2 * dt);
 				p.X += p.Vx * dt;
 				p.Y += p.Vy * dt;
 				if (p.Age >= p.Life)
-					puffs2.RemoveAt(i);
+					snowPuffs.RemoveAt(i);
 				else
-					puffs2[i] = p;
+					snowPuffs[i] = p;
 			}
 		}
 
 		private void PuffAt(double x, double y, double vx, double vy, double r)
 		{
-			puffs2.Add(new Puff2 { X = x, Y = y, Vx = vx, Vy = vy, Age = 0, Life = R(0.35, 0.7), R = r });
+			snowPuffs.Add(new SnowPuff { X = x, Y = y, Vx = vx, Vy = vy, Age = 0, Life = R(0.35, 0.7), R = r });
 		}
 
 		private void SnowballHit(double x, double y)
@@ -783,7 +783,7 @@ namespace Zalbevel
 				else
 					g.Sprite(Spr.Splats[s.Kind], (float)(s.X - d / 2), (float)(cy - d / 2), (float)d, (float)d, a, (float)s.Rot, (float)s.X, (float)cy);
 			}
-			foreach (Puff2 p in puffs2)
+			foreach (SnowPuff p in snowPuffs)
 			{
 				double k = p.Age / p.Life;
 				g.Sprite(Spr.Clump, (float)(p.X - p.R), (float)(p.Y - p.R), (float)(p.R * 2), (float)(p.R * 1.8), (float)(1 - k), 0, 0, 0);

@@ -380,7 +380,7 @@ namespace Zalbevel
             public int Color;
         }
 
-        private sealed class Gust2
+        private sealed class FieldGust
         {
             public double Dx, Dy, Pos, Sp, Wid, Str, Flat;
             public double Age, Life;
@@ -401,7 +401,7 @@ namespace Zalbevel
 
         private struct FwBit { public double X, Y, Ax, Ay, Sp, Age; public uint Color; public bool Flash; }
 
-        private struct Puff2
+        private struct SnowPuff
         {
             public double X, Y, Vx, Vy, Age, Life, R;
         }
