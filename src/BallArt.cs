@@ -143,7 +143,7 @@ namespace Zalbevel
         public static byte[] RenderBody(double R, int seed, in BallLook l, out int size, byte[] reuse = null)
         {
             LoadFeather();
-            A sh;
+            Shadows sh;
             double sc = TexScale;
             double ext = Extent(R, in l);
             // Example: R=50 without feather gives ext 55 and a size of ceil(220) = 220.
@@ -227,24 +227,24 @@ namespace Zalbevel
             double dA = Sat(l.DecorA);
             if (l.Decor == 1)
             {
-                // gp drops any shadow past the eighth; at most five are added here.
-                gp(((flip * 0.12 - 0.27) * 50 + 1.6) * k, 10.4 * k, 7.6 * k, 7.6 * k, 0.6 * dA, 0, ref sh);
-                gp(((flip * 0.12 + 0.27) * 50 + 1.6) * k, 10.4 * k, 7.6 * k, 7.6 * k, 0.6 * dA, 0, ref sh);
-                if (l.Style == 1) gp((-flip * 2 + 4) * k, 28 * k, 36 * k, 12 * k, 0.72 * dA, flip * 8, ref sh);
-                else if (l.Style == 2) gp((-flip * 3 + 4) * k, 30 * k, 33 * k, 12 * k, 0.72 * dA, flip * 14, ref sh);
-                else if (l.Style == 3) gp((-flip * 1 + 4) * k, 31.5 * k, 40 * k, 13 * k, 0.75 * dA, flip * 6, ref sh);
+                // AddShadow drops any shadow past the eighth; at most five are added here.
+                AddShadow(((flip * 0.12 - 0.27) * 50 + 1.6) * k, 10.4 * k, 7.6 * k, 7.6 * k, 0.6 * dA, 0, ref sh);
+                AddShadow(((flip * 0.12 + 0.27) * 50 + 1.6) * k, 10.4 * k, 7.6 * k, 7.6 * k, 0.6 * dA, 0, ref sh);
+                if (l.Style == 1) AddShadow((-flip * 2 + 4) * k, 28 * k, 36 * k, 12 * k, 0.72 * dA, flip * 8, ref sh);
+                else if (l.Style == 2) AddShadow((-flip * 3 + 4) * k, 30 * k, 33 * k, 12 * k, 0.72 * dA, flip * 14, ref sh);
+                else if (l.Style == 3) AddShadow((-flip * 1 + 4) * k, 31.5 * k, 40 * k, 13 * k, 0.75 * dA, flip * 6, ref sh);
             }
             else if (l.Decor == 2)
             {
                 foreach (double yy in new[] { 0.4, 0.06, -0.28 })
-                    gp((flip * 5 + 2.4) * k, (yy * 50 - 3.6) * k, 10 * k, 10 * k, 0.62 * dA, 0, ref sh);
+                    AddShadow((flip * 5 + 2.4) * k, (yy * 50 - 3.6) * k, 10 * k, 10 * k, 0.62 * dA, 0, ref sh);
             }
             if (l.AboveScarf > 0.004 && crease > 0.005)
             {
                 double ak = aR / 50;
                 double sa = Sat(l.AboveScarf) * crease;
-                gp(aDX + 3 * ak, aDY - 58 * ak, 49 * ak, 14 * ak, 0.78 * sa, 0, ref sh);
-                gp(aDX + 28 * ak, aDY - 65 * ak, 12 * ak, 24 * ak, 0.62 * sa, -6, ref sh);
+                AddShadow(aDX + 3 * ak, aDY - 58 * ak, 49 * ak, 14 * ak, 0.78 * sa, 0, ref sh);
+                AddShadow(aDX + 28 * ak, aDY - 65 * ak, 12 * ak, 24 * ak, 0.62 * sa, -6, ref sh);
             }
             bool feather = l.Feather > 0.003;
             double ground = l.Ground > 0.005 ? l.Ground : 0;
@@ -524,7 +524,7 @@ namespace Zalbevel
         private static Color C(double r, double g, double b, double a = 1) => Color.FromArgb((int)Math.Round(Math.Max(0.0, Math.Min(1.0, a)) * 255), (int)Math.Round(Math.Min(255.0, r)), (int)Math.Round(Math.Min(255.0, g)), (int)Math.Round(Math.Min(255.0, b)));
 
         // Добавляет повёрнутую эллиптическую тень (не больше восьми на кадр).
-        private static void gp(double x, double y, double rx, double ry, double al, double deg, ref A a)
+        private static void AddShadow(double x, double y, double rx, double ry, double al, double deg, ref Shadows a)
         {
             if (al <= 0.004 || a.nsh >= 8) return;
             // Reciprocals are stored so the per-pixel test multiplies; rx and ry must be nonzero.
@@ -532,10 +532,9 @@ namespace Zalbevel
             a.shA[a.nsh] = al; a.shC[a.nsh] = Math.Cos(deg * Math.PI / 180); a.shS[a.nsh] = Math.Sin(deg * Math.PI / 180); a.nsh++;
         }
         /// <summary>
-        /// Passed by ref so that gp's nsh increments persist.
+        /// Passed by ref so that AddShadow's nsh increments persist.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct A
+        private struct Shadows
         {
             public int nsh;
             public double[] shX, shY, shRx, shRy, shA, shC, shS;

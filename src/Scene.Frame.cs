@@ -789,12 +789,12 @@ namespace Zalbevel
 				return;
 			}
 			float ga = (float)garlandAlpha;
-			Cord co = default(Cord);
-			co.ga = ga;
+			CordFade co = default(CordFade);
+			co.Alpha = ga;
 			uint cord = Argb.Of(230, 30, 52, 38);
 			foreach (Pt[] s in wire)
 			{
-				g.StrokePoly(s, s.Length, gs(cord, 1.0, ref co), 1.6f);
+				g.StrokePoly(s, s.Length, Fade(cord, 1.0, ref co), 1.6f);
 			}
 			uint[] pal = palettes[garlandPalette];
 			for (int i = 0; i < bulbs.Count; i++)
@@ -808,8 +808,8 @@ namespace Zalbevel
 				if (pixelOn)
 				{
 					float bxx = (float)Math.Round(lx - 4f - Math.Sin(sw) * 9.0);
-					g.Sprite(Spr.Glow(bc & 0xFFFFFFu), bxx + 4f - 17f, ly + 9f - 17f, 34f, 34f, (float)(lvl * 0.9) * co.ga, 0f, 0f, 0f);
-					g.Sprite(Spr.PxLamp(bc & 0xFFFFFFu), bxx, (float)Math.Round((double)ly), 8f, 10f, (float)(0.55 + 0.45 * lvl) * co.ga, 0f, 0f, 0f);
+					g.Sprite(Spr.Glow(bc & 0xFFFFFFu), bxx + 4f - 17f, ly + 9f - 17f, 34f, 34f, (float)(lvl * 0.9) * co.Alpha, 0f, 0f, 0f);
+					g.Sprite(Spr.PxLamp(bc & 0xFFFFFFu), bxx, (float)Math.Round((double)ly), 8f, 10f, (float)(0.55 + 0.45 * lvl) * co.Alpha, 0f, 0f, 0f);
 					continue;
 				}
 				double mul = 0.45 + 0.55 * lvl;
@@ -822,10 +822,10 @@ namespace Zalbevel
 				// The bulb body sits 7.4 px from the socket along the rotated direction.
 				float tx = (float)((double)lx - 7.4 * sn);
 				float ty = (float)((double)ly + 7.4 * cs);
-				g.Sprite(Spr.Glow(bc & 0xFFFFFFu), tx - 18f, ty - 18f, 36f, 36f, (float)(lvl * 0.9) * co.ga, 0f, 0f, 0f);
-				g.Ellipse((float)((double)lx - 1.0 * sn), (float)((double)ly + 1.7 * cs), 2.3f, 2f, gs(Argb.Rgb(46, 70, 52), 1.0, ref co), 0u, 0f);
-				g.Ellipse(tx, ty, 3.3f, 4.6f, gs(img, 1.0, ref co), 0u, 0f);
-				g.Ellipse(tx - 1f, ty - 1.6f, 1.1f, 1.5f, gs(Argb.Of((int)(110.0 + 120.0 * lvl), 255, 255, 255), 1.0, ref co), 0u, 0f);
+				g.Sprite(Spr.Glow(bc & 0xFFFFFFu), tx - 18f, ty - 18f, 36f, 36f, (float)(lvl * 0.9) * co.Alpha, 0f, 0f, 0f);
+				g.Ellipse((float)((double)lx - 1.0 * sn), (float)((double)ly + 1.7 * cs), 2.3f, 2f, Fade(Argb.Rgb(46, 70, 52), 1.0, ref co), 0u, 0f);
+				g.Ellipse(tx, ty, 3.3f, 4.6f, Fade(img, 1.0, ref co), 0u, 0f);
+				g.Ellipse(tx - 1f, ty - 1.6f, 1.1f, 1.5f, Fade(Argb.Of((int)(110.0 + 120.0 * lvl), 255, 255, 255), 1.0, ref co), 0u, 0f);
 			}
 		}
 

@@ -16,10 +16,10 @@ namespace Zalbevel
         }
 
         /// <summary>The garland's fade for the frame being drawn.</summary>
-        private struct Cord { public float ga; }
+        private struct CordFade { public float Alpha; }
 
         /// <summary>Colour c with its alpha scaled by k times the garland's fade.</summary>
-        private static uint gs(uint c, double k, ref Cord co) { return Argb.WithAlpha(c, k * co.ga); }
+        private static uint Fade(uint c, double k, ref CordFade co) { return Argb.WithAlpha(c, k * co.Alpha); }
     }
 
     /// <summary>A puff of exhaust.</summary>
