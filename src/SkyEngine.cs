@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -70,7 +69,6 @@ namespace Zalbevel {
 
         private struct Flake { public double x, s, d, dl, dx, sd, a; public int b; }
 
-        [StructLayout(LayoutKind.Auto)]
         private struct Rng { public double seed; }
 
         /// <summary>
