@@ -86,8 +86,8 @@ namespace Zalbevel
                 double h = s * Math.Sqrt(b.Sq);
                 // BodyLook.Rot is in radians and Rot in degrees, so the look's turn is converted
                 // before adding.
-                float worrot = (float)(b.Rot + b.BodyLook.Rot * 180 / Math.PI);
-                g.Sprite(body, (float)(b.X - w), (float)(b.Y - h), (float)(w * 2), (float)(h * 2), 1f, rot + worrot, ox, oy);
+                float bodyTurn = (float)(b.Rot + b.BodyLook.Rot * 180 / Math.PI);
+                g.Sprite(body, (float)(b.X - w), (float)(b.Y - h), (float)(w * 2), (float)(h * 2), 1f, rot + bodyTurn, ox, oy);
                 if (b.Decor > 0) DrawDecor(g, b, rot, ox, oy);
             }
         }

@@ -232,14 +232,14 @@ namespace Zalbevel
             {
                 // Columns are 3 scene px apart. Each is converted back to screen pixels to compare
                 // with the visible segments, whose ends count as shown.
-                double x = MonLeft + (p.Left + i * 3) * Scale;
+                double x = MonLeft + (p.Left + i * Pile.ColW) * Scale;
                 bool shown = false;
                 foreach (var sg in segs) if (x >= sg.Item1 && x <= sg.Item2) { shown = true; break; }
                 if (p.Mask[i] == shown) continue;
                 // Only even columns spawn a clump, one for every two columns. A column coming back
                 // into view stays empty, because it was zeroed when hidden.
                 if (!shown && p.H[i] > 0.8 && i % 2 == 0)
-                    SpawnClump(p.Left + i * 3, p.Top - p.H[i] * 0.5,
+                    SpawnClump(p.Left + i * Pile.ColW, p.Top - p.H[i] * 0.5,
                         R(-15, 15), R(20, 70), Clamp(p.H[i] * 0.9, 2.5, 9));
                 if (!shown) p.H[i] = 0;
                 p.Mask[i] = shown;
@@ -302,7 +302,7 @@ namespace Zalbevel
             // Hidden or shallow columns shed nothing, and only every other column spawns a clump.
             for (int i = 0; i < p.H.Length; i += 2)
                 if (p.Mask[i] && p.H[i] > 0.8)
-                    SpawnClump(p.Left + i * 3 + R(-1, 1), p.Top - p.H[i] * 0.45,
+                    SpawnClump(p.Left + i * Pile.ColW + R(-1, 1), p.Top - p.H[i] * 0.45,
                         R(-22, 22), R(20, 80), Clamp(p.H[i] * 0.95, 2.5, 10));
             ReleaseSettling(p.Left, p.Width, p.Top);
         }
@@ -653,8 +653,8 @@ namespace Zalbevel
         void ShoveHeap()
         {
             double chunk = plowLoad * 0.92;
-            double refund = tractorX + 53.769999999999996;
-            ThrowCleanerSnow(chunk, refund, GroundY - 9, 12, 1, 1.12);
+            double throwX = tractorX + 53.769999999999996;
+            ThrowCleanerSnow(chunk, throwX, GroundY - 9, 12, 1, 1.12);
             plowLoad -= chunk;
             Sound.Play("swish", 0.35);
         }

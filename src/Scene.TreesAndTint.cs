@@ -67,7 +67,7 @@ namespace Zalbevel
                     }
                 }
                 // Ornaments grow out.
-                double svg = eh * 0.062;
+                double ornUnit = eh * 0.062;
                 for (int k = 0; k < t.Orns.Count; k++)
                 {
                     TreeOrn o = t.Orns[k];
@@ -87,9 +87,9 @@ namespace Zalbevel
                     if (o.Kind == 0)
                     {
                         double ph = 0.5 + 0.5 * Math.Sin(T * 1.7 + k * 1.3), bl2 = 0.2 + 0.4 * ph;
-                        put(Spr.Glow(TreeArt.Argb(o.Color) & 0xFFFFFFu), lx, ly, svg * 3, svg * 3, 0.5, 0.5, bl2 * 0.9 * e2, 0f);
+                        put(Spr.Glow(TreeArt.Argb(o.Color) & 0xFFFFFFu), lx, ly, ornUnit * 3, ornUnit * 3, 0.5, 0.5, bl2 * 0.9 * e2, 0f);
                     }
-                    SizeF s2 = TreeArt.OrnSize(o.Kind, (float)svg);
+                    SizeF s2 = TreeArt.OrnSize(o.Kind, (float)ornUnit);
                     // Kind 2 is anchored near its top so it hangs from its point.
                     put(TreeArt.Orn(o.Kind, o.Color), lx, ly, s2.Width * sc2, s2.Height * sc2, 0.5, o.Kind == 2 ? 0.1 : 0.5, e2, (float)extraRot);
                 }

@@ -842,20 +842,20 @@ namespace Zalbevel
                 if (col < 0 || my > pile.Top - 0.5 || my < pile.Top - pile.H[col] - 10) continue;
                 // Pile columns are 3 px wide, and the brush reaches 16 px each side of the
                 // pointer.
-                int from = Math.Max(0, (int)((mx - 16 - pile.Left) / 3));
-                int to = Math.Min(pile.H.Length - 1, (int)((mx + 16 - pile.Left) / 3));
+                int from = Math.Max(0, (int)((mx - 16 - pile.Left) / Pile.ColW));
+                int to = Math.Min(pile.H.Length - 1, (int)((mx + 16 - pile.Left) / Pile.ColW));
                 double taken = 0;
                 for (int j = from; j <= to; j++)
                 {
                     if (!pile.Mask[j] || pile.H[j] <= 0.6) continue;
                     // Weight falls linearly to 0 at 17 px from the pointer, so each column loses
                     // 35–95% of its height.
-                    double near = 1 - Math.Abs(j * 3 + pile.Left - mx) / 17;
+                    double near = 1 - Math.Abs(j * Pile.ColW + pile.Left - mx) / 17;
                     double take = pile.H[j] * Clamp(0.35 + near * 0.6, 0, 0.95);
                     // Only every other column with more than 1 unit taken throws a clump, which
                     // limits how many clumps are spawned.
                     if (j % 2 == 0 && take > 1)
-                        SpawnClump(pile.Left + j * 3, pile.Top - pile.H[j] * 0.7, push + R(-30, 30), -R(40, 140), Clamp(take * 0.8, 2, 7), 0);
+                        SpawnClump(pile.Left + j * Pile.ColW, pile.Top - pile.H[j] * 0.7, push + R(-30, 30), -R(40, 140), Clamp(take * 0.8, 2, 7), 0);
                     pile.H[j] -= take;
                     taken += take;
                 }
