@@ -615,7 +615,7 @@ namespace Zalbevel
         {
             // Where the held arm's end is, in world: the arm's pivot on the body art, plus the
             // arm's reach rotated by its angle.
-            double fx = 0.5277777777777778, fy = 0.39473684210526316, ox = 19.177699999999998, oy = -12.0432;
+            double fx = 0.5277777777777778, fy = 0.39473684210526316, ox = PenW * 0.389, oy = -12.0432;
             double ex = tractorX + fx * PenW + ox * Math.Cos(armRot) - oy * Math.Sin(armRot);
             // Scene y grows downward, so the rotated reach is subtracted.
             double ey = GroundY - 1 - fy * PenH - (ox * Math.Sin(armRot) + oy * Math.Cos(armRot));
@@ -640,7 +640,7 @@ namespace Zalbevel
             }
             else if (plowLoad > 600) { cleanerShove = 0.45; shoved = false; }
             // At the push's peak, pace drops to 40%.
-            double pace = 92.80000000000001 * (1 - 0.6 * shove);
+            double pace = 58 * SnowmanPace * (1 - 0.6 * shove);
             tractorX += pace * dt;
             bodyRot = 0.035 * Math.Sin(cleanerPhase * 3.5) - 0.12 * shove;
             armRot = 0.02 * Math.Sin(cleanerPhase * 24) - 0.18 * shove;
@@ -653,7 +653,7 @@ namespace Zalbevel
         void ShoveHeap()
         {
             double chunk = plowLoad * 0.92;
-            double throwX = tractorX + 53.769999999999996;
+            double throwX = tractorX + SmW * 0.95;
             ThrowCleanerSnow(chunk, throwX, GroundY - 9, 12, 1, 1.12);
             plowLoad -= chunk;
             Sound.Play("swish", 0.35);
@@ -716,7 +716,7 @@ namespace Zalbevel
                     double px = bx + pox * PenW, py = bd - 3 - poy * PenH;
                     if (plowLoad > 2)
                     {
-                        const double oxP = 19.177699999999998, oyP = -12.0432;
+                        const double oxP = PenW * 0.389, oyP = -12.0432;
                         double ca = Math.Cos(armRot), sa = Math.Sin(armRot);
                         double ex = px + oxP * ca - oyP * sa, ey = py - (oxP * sa + oyP * ca);
                         // The held clump reaches full size at a load of 120.
