@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
-using Panel = Zalbevel.GlobePopup;
 
 namespace Zalbevel
 {
@@ -31,7 +30,6 @@ namespace Zalbevel
         bool tracking, desktopClear, autostartPref;
         IntPtr followWin;
         Native.RECT followRect;
-        Panel panel { get => globe; set => globe = value; }
         GlobePopup globe;
         SettingsWin settings;
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -94,7 +92,7 @@ namespace Zalbevel
             BuildOverlays();
             ApplySettings();
             st.Changed += () => Dispatcher.BeginInvoke(new Action(ApplySettings));
-            st.Changed += () => { if (Dispatcher.CheckAccess() && panel != null && panel.IsActive) panel.BuiltVersion = st.Version; };
+            st.Changed += () => { if (Dispatcher.CheckAccess() && globe != null && globe.IsActive) globe.BuiltVersion = st.Version; };
             // панель заранее создаём в фоне, когда приложение простаивает
             new System.Windows.Threading.DispatcherTimer(TimeSpan.FromSeconds(5), System.Windows.Threading.DispatcherPriority.ApplicationIdle, (s, e) =>
             {
@@ -564,7 +562,6 @@ namespace Zalbevel
             Updates.Stop();
             if (loop != null) loop.Stop();
             try { if (tray != null) { tray.Visible = false; tray.Dispose(); } } catch { }
-            if (panel != null) { panel.AllowClose = true; try { panel.Close(); } catch { } }
             if (globe != null) { globe.AllowClose = true; try { globe.Close(); } catch { } }
             if (settings != null) { settings.AllowClose = true; try { settings.Close(); } catch { } }
             foreach (var o in overlays) { try { o.Close(); } catch { } }
@@ -664,12 +661,12 @@ namespace Zalbevel
         public void SetPanelStyle(int i) { if (i != 0 && !License.IsPro) { ShowProHint(); return; } st.Set("panelStyle", i); Pal.Apply(i); ReopenPanel(); }
         void ReopenPanel()
         {
-            if (panel == null) return;
-            Panel old = panel;
+            if (globe == null) return;
+            GlobePopup old = globe;
             bool wasOpen = old.IsVisible && old.WindowState != WindowState.Minimized;
-            var np = new Panel { Tab = old.Tab, WindowStartupLocation = WindowStartupLocation.Manual, Left = old.Left, Top = old.Top };
+            var np = new GlobePopup { Tab = old.Tab, WindowStartupLocation = WindowStartupLocation.Manual, Left = old.Left, Top = old.Top };
             np.Build();
-            panel = np;
+            globe = np;
             if (wasOpen) np.ShowWindow();
             old.AllowClose = true; old.Close();
         }
@@ -699,7 +696,7 @@ namespace Zalbevel
             foreach (var o in overlays) o.Scene.SetTreeMode(on);
             if (on) { if (globe != null) globe.Hide(); if (settings != null && settings.IsVisible) settings.WindowState = WindowState.Minimized; }
             UpdateEscKey();
-            if (!on) panel?.Build();
+            if (!on) globe?.Build();
         }
         public void ClearTrees() { foreach (var o in overlays) o.Scene.ClearTrees(); }
         public int TreesCount { get { int n = 0; foreach (var o in overlays) n += o.Scene.TreesCount; return n; } }
