@@ -32,6 +32,7 @@ namespace Zalbevel.Tests
         {
             var k = new HolidayKitten();
             k.Advance(0.01, 2000);
+            k.X = 1000;
             double x0 = k.X;
             k.Startle(x0 + 5);
             k.Advance(0.2, 2000);
